@@ -75,7 +75,7 @@ namespace PackFiles
         public e_IF ParseFileList(ArrayList InfoArray)
         {            
             if (!System.IO.File.Exists(m_sourceFN))
-                return e_IF.ERR_SORCE_NOTEXIST;
+                return e_IF.ERR_FILE_LIST_NOTEXIST;
             
             StreamReader readFile = System.IO.File.OpenText(m_sourceFN);
             
