@@ -67,10 +67,10 @@ namespace PackFiles.Tests
         }
 
         [Theory]
-        [InlineData(false, "0x100")]
+        [InlineData(false, null, "0x100")]
         [InlineData(false, "-LittleEndian", "0x100")]
         [InlineData(true, "-BigEndian", "256")]
-        public void PacksListedFilesBehindHeader(bool bigEndian, params string[] args)
+        public void PacksListedFilesBehindHeader(bool bigEndian, string byteOrder, string address)
         {
             Write("a.bin", "ABCDE");
             Write("b.bin", "123");
@@ -78,7 +78,7 @@ namespace PackFiles.Tests
             byte[] old = Enumerable.Repeat((byte)0xEE, 0x120).ToArray();
             File.WriteAllBytes(Path.Combine(m_dir, "rom.bin"), old);
 
-            var run = Run(args.Take(args.Length - 1).Concat(new[] { "list.txt", args[^1], "rom.bin" }).ToArray());
+            var run = byteOrder == null ? Run("list.txt", address, "rom.bin") : Run(byteOrder, "list.txt", address, "rom.bin");
 
             Assert.Equal(0, run.Code);
             Assert.Contains("Total length:", run.Out);
