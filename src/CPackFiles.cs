@@ -77,7 +77,7 @@ namespace PackFiles
             if (!System.IO.File.Exists(m_sourceFN))
                 return e_IF.ERR_FILE_LIST_NOTEXIST;
             
-            StreamReader readFile = System.IO.File.OpenText(m_sourceFN);
+            using StreamReader readFile = System.IO.File.OpenText(m_sourceFN);
             
             string strLine, strTemp;
             
@@ -227,7 +227,7 @@ namespace PackFiles
         /// </summary>
         public e_IF WritePackedFile(ArrayList InfoArray)
         {
-            FileStream    writeFile   = new FileStream(m_destFN, FileMode.OpenOrCreate,FileAccess.ReadWrite );
+            using FileStream    writeFile   = new FileStream(m_destFN, FileMode.OpenOrCreate,FileAccess.ReadWrite );
             BinaryWriter  fileWriter  = new BinaryWriter(writeFile);
             
             // The address is only an int, so header placement is limited to below 2 GB.
@@ -278,7 +278,7 @@ namespace PackFiles
                 fileWriter.Seek((int)fileInfo.Offset, SeekOrigin.Begin);
             
                 // Read Source File
-                FileStream    readFile   = new FileStream(fileInfo.FullPath, FileMode.Open,FileAccess.Read );
+                using FileStream    readFile   = new FileStream(fileInfo.FullPath, FileMode.Open,FileAccess.Read );
                 BinaryReader  fileReader = new BinaryReader(readFile);
                 
                 // The loop copies exactly the length recorded at parse time. If the source shrank
