@@ -53,9 +53,9 @@ namespace PackFiles
         [STAThread]
         static int Main( string[] OrgArgs )
         {
-            // Written to CPackFiles as its inverse, so true here means the header is written in
-            // little endian (the default) and false means big endian.
-            bool IsSwapByte = true;
+            // True (the default) writes the header in little endian; CPackFiles takes the inverse
+            // as its byte-swap flag.
+            bool IsLittleEndian = true;
             ArrayList ARGs = new ArrayList();
             
             // Parse arguments
@@ -67,11 +67,11 @@ namespace PackFiles
             {
                 if (OrgArgs[i].ToLower().CompareTo("-bigendian")==0)
                 {
-                    IsSwapByte = false;
+                    IsLittleEndian = false;
                 }
                 else if (OrgArgs[i].ToLower().CompareTo("-littleendian")==0)
                 {
-                    IsSwapByte = true;
+                    IsLittleEndian = true;
                 }
                 else
                 {
@@ -111,7 +111,7 @@ namespace PackFiles
                         // The order is list file, destination file, then address. This differs
                         // from the command-line order (list, address, dest), so the indexes are
                         // crossed here.
-                        CPackFiles cPackFiles = new CPackFiles( args[0], args[2], args[1], IsSwapByte == false );    
+                        CPackFiles cPackFiles = new CPackFiles( args[0], args[2], args[1], IsLittleEndian == false );    
 
                         eRet = cPackFiles.DoPack();
                     
