@@ -101,7 +101,7 @@ namespace PackFiles
                     }
                     break;
 
-                case 3:
+                case (int)t_PAR_ARG.PA_COUNT:
                     // Starts as ERR_OTHER, so a throw from the constructor (such as a bad address)
                     // falls through to the error message and the usage text.
                     e_IF eRet = e_IF.ERR_OTHER;
@@ -111,7 +111,7 @@ namespace PackFiles
                         // The order is list file, destination file, then address. This differs
                         // from the command-line order (list, address, dest), so the indexes are
                         // crossed here.
-                        CPackFiles cPackFiles = new CPackFiles( args[0], args[2], args[1], IsLittleEndian == false );    
+                        CPackFiles cPackFiles = new CPackFiles( args[(int)t_PAR_ARG.PA_SOURCE_FN], args[(int)t_PAR_ARG.PA_DEST_FN], args[(int)t_PAR_ARG.PA_DEST_ADD], IsLittleEndian == false );    
 
                         eRet = cPackFiles.DoPack();
                     
