@@ -79,12 +79,10 @@ namespace PackFiles
             
             using StreamReader readFile = System.IO.File.OpenText(m_sourceFN);
             
-            string strLine, strTemp;
+            string strLine;
             
-            while ((strTemp = readFile.ReadLine()) != null)
+            while ((strLine = readFile.ReadLine()) != null)
             {
-                strLine = strTemp;
-
                 if (strLine.Length > 2)
                 {
                     // Remove comments.
@@ -111,12 +109,12 @@ namespace PackFiles
                         CFileInfo fileInfo = new CFileInfo();
                         
                         // Parse file's ID
-                        int iID = 0;
+                        int iIDLength = 0;
                         
                         // Parse ID and the file path
                         int iFilePathStart = 0;
                         char t;
-                        // Example: "0x1A data.bin" gives iID=2 hex digits, ID 0x1A, and a path
+                        // Example: "0x1A data.bin" gives iIDLength=2, ID 0x1A, and a path
                         // starting at the space.
                         if (strLine.Length>=2 && (strLine.Substring(0,2).CompareTo(HEX_HEAD1)==0 || strLine.Substring(0,2).CompareTo(HEX_HEAD2)==0))
                         {
@@ -128,9 +126,9 @@ namespace PackFiles
                                 
                                 if ((t >= 'a' && t <= 'f') || (t >= '0' && t <= '9'))  
                                 {
-                                    // iID counts digit characters; it becomes the substring length
+                                    // Counts the digit characters; it becomes the substring length
                                     // for the parse below.
-                                    iID ++;
+                                    iIDLength ++;
                                 }
                                 else if (t == ' ' || t == '\t')
                                 {
@@ -142,7 +140,7 @@ namespace PackFiles
                                 }
                                 iFilePathStart ++;
                             }
-                            if (iID==0)
+                            if (iIDLength==0)
                                 return e_IF.ERR_FILE_ID ;
                             
                             // Needs at least one character after the separator; otherwise the line
@@ -152,17 +150,17 @@ namespace PackFiles
 
                             // IDs above 0xFFFF are truncated by the ushort cast. More than eight
                             // hex digits makes int.Parse throw.
-                            fileInfo.ID = (ushort) int.Parse(strLine.Substring(2,iID), System.Globalization.NumberStyles.AllowHexSpecifier|System.Globalization.NumberStyles.AllowLeadingWhite|System.Globalization.NumberStyles.AllowTrailingWhite);
+                            fileInfo.ID = (ushort) int.Parse(strLine.Substring(2,iIDLength), System.Globalization.NumberStyles.AllowHexSpecifier|System.Globalization.NumberStyles.AllowLeadingWhite|System.Globalization.NumberStyles.AllowTrailingWhite);
                         }
                         else
                         {
-                            // A leading sign counts toward iID so that Substring(0,iID) includes
+                            // A leading sign counts toward iIDLength so that the Substring includes
                             // it. A lone sign is accepted as the ID length but then fails in
                             // int.Parse.
                             if (strLine[0]=='+' || strLine[0]=='-')
                             {
                                 iFilePathStart ++ ;
-                                iID ++ ;
+                                iIDLength ++ ;
                             }
                             
                             while ( iFilePathStart < strLine.Length)
@@ -171,7 +169,7 @@ namespace PackFiles
                                 
                                 if (t >= '0' && t <= '9')  
                                 {
-                                    iID ++;
+                                    iIDLength ++;
                                 }
                                 else if (t == ' ' || t == '\t')
                                 {
@@ -183,7 +181,7 @@ namespace PackFiles
                                 }
                                 iFilePathStart ++;
                             }
-                            if (iID==0)
+                            if (iIDLength==0)
                                 return e_IF.ERR_FILE_ID ;
                             
                             if (iFilePathStart >= strLine.Length - 1)
@@ -191,7 +189,7 @@ namespace PackFiles
 
                             // A negative or large decimal wraps in the ushort cast, for example -1
                             // becomes 0xFFFF.
-                            fileInfo.ID = (ushort) int.Parse(strLine.Substring(0,iID));
+                            fileInfo.ID = (ushort) int.Parse(strLine.Substring(0,iIDLength));
                         }
                                         
                         
