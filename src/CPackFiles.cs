@@ -23,8 +23,8 @@ namespace PackFiles
             
             // Strings shorter than two characters cannot carry the hex prefix, so they go straight
             // to decimal parsing.
-            string tmp = destAdd.Length >= 2 ? destAdd.Substring(0,2) : destAdd;
-            if (tmp.CompareTo(HEX_HEAD1)==0 || tmp.CompareTo(HEX_HEAD2)==0)
+            string head = destAdd.Length >= 2 ? destAdd.Substring(0,2) : destAdd;
+            if (head.CompareTo(HEX_HEAD1)==0 || head.CompareTo(HEX_HEAD2)==0)
             {
                 m_destAdd      = int.Parse(destAdd.Substring(2,destAdd.Length-2),System.Globalization.NumberStyles.AllowHexSpecifier|System.Globalization.NumberStyles.AllowLeadingWhite|System.Globalization.NumberStyles.AllowTrailingWhite);
             }
@@ -301,11 +301,9 @@ namespace PackFiles
         {            
             // Example: 512 bytes gives 0.5. The "###.0" format has no forced integer digit, so
             // this prints ".5", and 0 bytes prints ".0".
-            double Kbytes = ((double)Bytes/1024.0);
+            double Kbytes = Bytes/1024.0;
             
-            string str = Kbytes.ToString("###.0");
-            
-            return str;
+            return Kbytes.ToString("###.0");
         }
         
         public void DisplayInfo(ArrayList InfoArray)
